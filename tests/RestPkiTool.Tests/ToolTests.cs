@@ -89,10 +89,12 @@ namespace Lacuna.RestPki.Tool.Tests {
         public async Task ListCertsListsTheStoreFilteredByIcpBrasilAndCpf() {
             var line = $"{fixture.Certificate.Thumbprint};Test Signer (Test Signer)";
 
-            Assert.Contains(line, (await run("list-certs")).Out);
-            Assert.Contains(fixture.ExpiredCertificate.Thumbprint, (await run("list-certs")).Out);
-            Assert.Contains(line, (await run("list-certs", "--icpbr")).Out);
-            Assert.DoesNotContain(fixture.ExpiredCertificate.Thumbprint, (await run("list-certs", "--icpbr")).Out);
+            var all = (await run("list-certs")).Out;
+            Assert.Contains(line, all);
+            Assert.Contains(fixture.ExpiredCertificate.Thumbprint, all);
+            var icpbr = (await run("list-certs", "--icpbr")).Out;
+            Assert.Contains(line, icpbr);
+            Assert.DoesNotContain(fixture.ExpiredCertificate.Thumbprint, icpbr);
             Assert.Contains(line, (await run("list-certs", "--cpf", fixture.Cpf)).Out);
             Assert.DoesNotContain(line, (await run("list-certs", "--cpf", "00000000000")).Out);
         }
