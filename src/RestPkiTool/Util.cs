@@ -12,11 +12,11 @@ namespace Lacuna.RestPki.Tool {
 
             try {
 
-                var subjectAlternativeNameExt = certificate.Extensions["2.5.29.17"];
+                var subjectAlternativeNameExt = certificate.Extensions[Oids.SubjectAlternativeName];
                 if (subjectAlternativeNameExt != null) {
 
                     var subjectAlternativeName = GeneralNames.Decode(subjectAlternativeNameExt.RawData);
-                    var brazilOid = subjectAlternativeName.FindOtherName("2.16.76.1.3.1");
+                    var brazilOid = subjectAlternativeName.FindOtherName(Oids.SanCertificadoPessoaFisicaDadosBasicos);
                     if (brazilOid != null && TryGetOtherNameValueAsString(brazilOid, out var str)) {
 
                         if (str.Length >= 19) {
