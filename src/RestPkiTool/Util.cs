@@ -16,8 +16,8 @@ namespace Lacuna.RestPki.Tool {
                 if (subjectAlternativeNameExt != null) {
 
                     var subjectAlternativeName = GeneralNames.Decode(subjectAlternativeNameExt.RawData);
-                    var brazilOid = subjectAlternativeName.FindOtherName(Oids.SanCertificadoPessoaFisicaDadosBasicos);
-                    if (brazilOid != null && TryGetOtherNameValueAsString(brazilOid, out var str)) {
+                    var brazilOtherName = subjectAlternativeName.FindOtherName(Oids.SanCertificadoPessoaFisicaDadosBasicos);
+                    if (brazilOtherName != null && TryGetOtherNameValueAsString(brazilOtherName, out var str)) {
 
                         if (str.Length >= 19) {
                             cpf = str.Substring(8, 11);
