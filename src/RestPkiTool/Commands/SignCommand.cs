@@ -134,7 +134,7 @@ namespace Lacuna.RestPki.Tool.Commands
 		{
 			FileValidationOptions fileValidationOptions = await restPkiService.GetFileValidationOptions(null, ct);
 
-			Lacuna.RestPki.Api.Documents.AcceptableFileNamePattern pattern = null;
+			AcceptableFileNamePattern pattern = null;
 			if (fileValidationOptions.AcceptablePatterns != null && fileValidationOptions.AcceptablePatterns.Any())
 			{
 				pattern = fileValidationOptions.AcceptablePatterns.FirstOrDefault(p => p.Matches(options.GetFileName()));
