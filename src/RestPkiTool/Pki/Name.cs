@@ -71,18 +71,15 @@ namespace Lacuna.RestPki.Tool.Pki {
 		}
 
 		public List<string> GetValues(string oid) {
-			var values = x509name.GetValueList(new DerObjectIdentifier(oid)).Cast<string>().ToList();
-			return values;
+			return x509name.GetValueList(new DerObjectIdentifier(oid)).Cast<string>().ToList();
 		}
 
 		public List<string> GetTypeOids() {
-			var oids = x509name.GetOidList().Cast<DerObjectIdentifier>().Select(oid => oid.Id).Distinct().ToList();
-			return oids;
+			return x509name.GetOidList().Cast<DerObjectIdentifier>().Select(oid => oid.Id).Distinct().ToList();
 		}
 
 		public Dictionary<string, List<string>> GetAllValues() {
-			var valuesDict = GetTypeOids().ToDictionary(t => t, t => GetValues(t));
-			return valuesDict;
+			return GetTypeOids().ToDictionary(t => t, t => GetValues(t));
 		}
 
 		private string getValue(string oid) {

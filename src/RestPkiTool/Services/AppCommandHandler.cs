@@ -26,13 +26,10 @@ namespace Lacuna.RestPki.Tool.Services {
                 where THandler : IAppCommandHandler<TOptions>
                 where TOptions : CommonCommandOptions {
 
-            CommonCommandOptions commandOptions = options;
-
             try {
-                this.restPkiConfigurator.SetCommandOptions(commandOptions);
+                this.restPkiConfigurator.SetCommandOptions(options);
                 var handler = host.Services.GetRequiredService<THandler>();
-                var exitCode = await handler.InvokeAsync(console, options, ct);
-                return exitCode;
+                return await handler.InvokeAsync(console, options, ct);
             } catch (CommandException ex) {
                 this.logger.LogWarning(ex, "A command exception has occurred");
                 console.Error.WriteLine(ex.Message);
