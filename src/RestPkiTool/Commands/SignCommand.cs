@@ -30,7 +30,7 @@ namespace Lacuna.RestPki.Tool.Commands
 			return this.Name;
 		}
 
-		public FileDescription GetInputFileDescription
+		public FileDescription InputFileDescription
 		{
 			get { return new FileDescription { Name = GetFileName(), Length = this.InputFile.Length, ContentType = MimeUtility.GetMimeMapping(GetFileName()) }; }
 		}

@@ -16,7 +16,7 @@ namespace Lacuna.RestPki.Tool.Pki {
 		#endregion
 
 		#region Methods
-		internal byte[] ValuesAsPrintableString() {
+		internal byte[] ValueAsPrintableString() {
 			return (ValueAsn1 as DerPrintableString)?.GetOctets();
 		}
 		#endregion
